@@ -13,7 +13,7 @@ namespace Evlevan
         /// <summary>
         /// RSA public key in .NET XML form, used to verify the signed release manifest.
         /// </summary>
-        private const string HpManifestSig = "<RSAKeyValue><Modulus>pFY7vxjneVGgGMpQ/KZySu0cf7+qcOXh3DiUOTbihx/YUyN5lPjuoMgqCPzHPMYnP26KyDAS2Hw8yCGEjyT5k+d7PIuZjptJbADf2VZK3ww1DXjoIh8s/gJ7fX3k9/Yce0MAUEQP+JgGKagn6BXK+bg0NzLuMjSv95U4Gx1lJE/aXPtoWU0LlX3/h29WsNl96XJVWYTdsi8+ocNtnwj1Ytn9Lgiankgyaj+0PowvLRAk2tSHoZ36r8HDD+MHT1MVLHcbWHlA84JcIKL424MgPd3fuGdFAEYEOlsfoC+6I9p9Jk3FA8umn5WcIQhDiBlNkf10u1DLvTmhn3xISG2bINec5S26bvm0goVn/7LymngILvOtSYzPlzTWgB8VO/bH4B28YaQhnSGTfVzASRkbxaMkihfnCapgGMm9HmPbwFnUhMiEXlLZzXCOByewW70W1kwyy6vFIHfUeIu6CUq7v5/Db7REGLHnhRpXUOxEfcf0XKd3pazYB5fqc4mq85+1</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal const string HpManifestSig = "<RSAKeyValue><Modulus>pFY7vxjneVGgGMpQ/KZySu0cf7+qcOXh3DiUOTbihx/YUyN5lPjuoMgqCPzHPMYnP26KyDAS2Hw8yCGEjyT5k+d7PIuZjptJbADf2VZK3ww1DXjoIh8s/gJ7fX3k9/Yce0MAUEQP+JgGKagn6BXK+bg0NzLuMjSv95U4Gx1lJE/aXPtoWU0LlX3/h29WsNl96XJVWYTdsi8+ocNtnwj1Ytn9Lgiankgyaj+0PowvLRAk2tSHoZ36r8HDD+MHT1MVLHcbWHlA84JcIKL424MgPd3fuGdFAEYEOlsfoC+6I9p9Jk3FA8umn5WcIQhDiBlNkf10u1DLvTmhn3xISG2bINec5S26bvm0goVn/7LymngILvOtSYzPlzTWgB8VO/bH4B28YaQhnSGTfVzASRkbxaMkihfnCapgGMm9HmPbwFnUhMiEXlLZzXCOByewW70W1kwyy6vFIHfUeIu6CUq7v5/Db7REGLHnhRpXUOxEfcf0XKd3pazYB5fqc4mq85+1</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         [STAThread]
         private static int Main(string[] args)
