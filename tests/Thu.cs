@@ -78,7 +78,7 @@ namespace Evlevan
             Directory.CreateDirectory(Path.Combine(kho, "lich_su"));
             File.WriteAllBytes(Path.Combine(kho, "manifest.json"), json);
             File.WriteAllBytes(Path.Combine(kho, "lich_su", phienBan + ".json"), json);
-            File.WriteAllText(Path.Combine(kho, "manifest.sig"), Convert.ToBase64String(Khoa.SignData(json, "SHA256")));
+            lock (Khoa) File.WriteAllText(Path.Combine(kho, "manifest.sig"), Convert.ToBase64String(Khoa.SignData(json, "SHA256")));
         }
 
         /// <summary>Doc manifest sau buoc kiem chu ky nhu TuDong, roi cap nhat thu muc game.</summary>
