@@ -423,7 +423,7 @@ namespace Evlevan
                 {
                     if (Huy) throw new OperationCanceledException();
                     if (daGhiThang.Contains(f.P)) daRap += f.S;
-                    else RapFile(f, coSan, tienTo[f.P], ref daRap, tongRap);
+                    else RapFile(f, coSan, tienTo[f.P], ref daRap, tongRap, vanCanTai);
                     // State is saved at most every two seconds, so a cancel or crash loses little
                     // progress. The finally block saves whatever was done.
                     tt.Dat(f.P, new FileInfo(DuongDan(f.P)), f.H);
@@ -578,7 +578,7 @@ namespace Evlevan
         }
 
         /// <summary>Ráp một file từ mảnh đã tải và mảnh có sẵn trên đĩa; phần đầu đã đúng thì giữ nguyên.</summary>
-        void RapFile(TepTin f, Dictionary<string, KeyValuePair<string, long>> coSan, int tienTo, ref long xong, long tong)
+        void RapFile(TepTin f, Dictionary<string, KeyValuePair<string, long>> coSan, int tienTo, ref long xong, long tong, HashSet<string> conCan)
         {
             string path = DuongDan(f.P);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -600,6 +600,21 @@ namespace Evlevan
                         break;
                     }
                 }
+            }
+            // Mảnh cũ ở phần sắp bị ghi đè mà file khác còn cần, file mới lại không có,
+            // thì chép sang thư mục tải trước, kẻo file ráp sau đọc phải dữ liệu mới.
+            foreach (KeyValuePair<string, KeyValuePair<string, long>> kv in coSan)
+            {
+                if (!string.Equals(kv.Value.Key, path, StringComparison.OrdinalIgnoreCase) || (taiCho && kv.Value.Value < dauGiu)
+                    || !conCan.Contains(kv.Key) || f.C.Any(m => m.H == kv.Key) || File.Exists(TepManh(kv.Key)))
+                    continue;
+                byte[] cu = new byte[Math.Min(Ban.KichThuocManh, new FileInfo(path).Length - kv.Value.Value)];
+                using (FileStream vao = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    vao.Position = kv.Value.Value;
+                    DocDu(vao, cu, cu.Length);
+                }
+                File.WriteAllBytes(TepManh(kv.Key), cu);
             }
             string dich = taiCho ? path : path + ".evlevan_moi";
             // The write buffer is the file size clamped between 4 KiB and 1 MiB.
@@ -669,6 +684,15 @@ namespace Evlevan
                     File.Delete(path);
                 }
                 File.Move(dich, path);
+            }
+            // Mảnh của file mới thì từ nay đọc ở vị trí mới trong file.
+            long viMoi = 0;
+            foreach (Manh m in f.C)
+            {
+                KeyValuePair<string, long> cu;
+                if (coSan.TryGetValue(m.H, out cu) && string.Equals(cu.Key, path, StringComparison.OrdinalIgnoreCase))
+                    coSan[m.H] = new KeyValuePair<string, long>(path, viMoi);
+                viMoi += m.S;
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -80,6 +81,15 @@ namespace Evlevan
             PhienChay.ChayGame(game, bc.Ban, null);
             Assert.Equal("startbypatcher game:evlevan tghmphien:" + File.ReadAllLines(Path.Combine(game, ".evlevan", "phien"))[0],
                          Thu.ChoGame(Path.Combine(game, "element")));
+
+            // File rap sau dung lai manh cu cua file rap truoc no: lon -> moi -> z.
+            var v3 = new Dictionary<string, byte[]>(v2);
+            v3["data/lon.pck"] = Thu.NgauNhien(5000, 6);
+            v3["data/moi.txt"] = lon.Take(1024).Concat(Thu.NgauNhien(1000, 7)).ToArray();
+            v3["data/z.txt"] = v2["data/moi.txt"].Skip(1024).Take(1024).ToArray();
+            Thu.PhatHanh(kho, "3", v3);
+            Thu.CapNhat(kho, game);
+            Thu.KhopBan(game, v3);
         }
 
         [Fact]
