@@ -155,6 +155,7 @@ namespace Evlevan
         private static int Chup(List<string> a)
         {
             string thu = Lay(a, "--chup");
+            if (thu == null) return 1; // thieu THUMUC sau --chup -> loi
             Directory.CreateDirectory(thu);
             string td = Lay(a, "--thu-muc") ?? new CaiDat().ThuMuc;
             using (var cs = new CuaSo())
