@@ -18,8 +18,8 @@ namespace Evlevan
         [STAThread]
         private static int Main(string[] args)
         {
-            // Yeu cau TLS 1.2 + tang so ket noi song song
-            try { System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)15360; }
+            // Yeu cau TLS 1.2/1.3 + tang so ket noi song song
+            try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
             catch (System.NotSupportedException) { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
             // Raised so downloads can use up to 16 parallel connections per host.
             System.Net.ServicePointManager.DefaultConnectionLimit = 16;
@@ -28,11 +28,7 @@ namespace Evlevan
             // created; with several flags, --tu-dong wins.
             if (tham.Contains("--tu-dong")) return TuDong(tham);
             if (tham.Contains("--cai-dat-game")) return CaiDatDongLenh(tham);
-            if (tham.Contains("--chup"))
-            {
-                int r = Chup(tham);
-                return r;
-            }
+            if (tham.Contains("--chup")) return Chup(tham);
             Application.EnableVisualStyles();
             Application.Run(new CuaSo());
             return 0;
