@@ -165,7 +165,7 @@ namespace Evlevan
             List<TepTin> can = new List<TepTin>();
             long tong = 0, daXong = 0;
 
-            var viecPhut = new List<TepTin>();
+            var canBam = new List<TepTin>();
             foreach (TepTin f in Ban.Files)
             {
                 string path = DuongDan(f.P);
@@ -185,12 +185,12 @@ namespace Evlevan
                     // same size.
                     if (cu[2] != f.H) { can.Add(f); continue; }                     // chắc chắn cũ
                 }
-                viecPhut.Add(f);
+                canBam.Add(f);
                 tong += f.S;
             }
 
             // Còn lại thì băm để biết chắc.
-            foreach (TepTin f in viecPhut)
+            foreach (TepTin f in canBam)
             {
                 string path = DuongDan(f.P);
                 string m = BamFile(path, Ban.KichThuocManh, null, null, ref daXong, tong, f.P);
