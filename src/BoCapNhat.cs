@@ -564,7 +564,7 @@ namespace Evlevan
                 }
             };
             var luong = new List<Thread>();
-            for (int b = 0; b < 4; b++)
+            for (int b = 0; b < CauHinh.SO_LUONG_TAI; b++)
             {
                 Thread t = new Thread(chay);
                 t.IsBackground = true;
