@@ -60,7 +60,7 @@ namespace Evlevan
 
         /// Trong manifest, "client_goc", "nguon_manh" và "phien_ban" của
         /// launcher là tùy chọn.
-        private static TepTin DocTep(System.Collections.Generic.Dictionary<string, object> d)
+        private static TepTin DocTep(Dictionary<string, object> d)
         {
             TepTin t = new TepTin { P = (string)d["p"], H = (string)d["h"],
                                     S = Convert.ToInt64(d["s"]) };
@@ -81,17 +81,17 @@ namespace Evlevan
             var ser = new System.Web.Script.Serialization.JavaScriptSerializer
                           { MaxJsonLength = Int32.MaxValue, RecursionLimit = 64 };
             string s = System.Text.Encoding.UTF8.GetString(json);
-            var root = (System.Collections.Generic.Dictionary<string, object>)ser.DeserializeObject(s);
+            var root = (Dictionary<string, object>)ser.DeserializeObject(s);
             BanPhatHanh b = new BanPhatHanh();
             b.PhienBan = (string)root["phien_ban"];
             b.KichThuocManh = Convert.ToInt32(root["kich_thuoc_manh"]);
-            var chay = (System.Collections.Generic.Dictionary<string, object>)root["chay"];
+            var chay = (Dictionary<string, object>)root["chay"];
             b.ThuMucChay = (string)chay["thu_muc"];
             b.Exe = (string)chay["exe"];
             b.ThamSo = (string)chay["tham_so"];
             foreach (object g in (object[])root["giu_lai"])
                 b.GiuLai.Add((string)g);
-            var lau = (System.Collections.Generic.Dictionary<string, object>)root["launcher"];
+            var lau = (Dictionary<string, object>)root["launcher"];
             b.Launcher = DocTep(lau);
             // A launcher without "phien_ban" gets an empty string instead of null.
             b.LauncherPhienBan = lau.ContainsKey("phien_ban") ? (string)lau["phien_ban"] : "";
@@ -101,7 +101,7 @@ namespace Evlevan
                 foreach (object n in (object[])root["nguon_manh"])
                     b.NguonManh.Add((string)n);
             foreach (object f in (object[])root["file"])
-                b.Files.Add(DocTep((System.Collections.Generic.Dictionary<string, object>)f));
+                b.Files.Add(DocTep((Dictionary<string, object>)f));
             return b;
         }
     }
@@ -121,7 +121,7 @@ namespace Evlevan
                 {
                     // While Tep is unset, log lines are discarded without error.
                     if (Tep != null)
-                        System.IO.File.AppendAllText(Tep,
+                        File.AppendAllText(Tep,
                             DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + s + Environment.NewLine,
                             System.Text.Encoding.UTF8);
                 }

@@ -20,7 +20,7 @@ namespace Evlevan
         {
             // Yeu cau TLS 1.2/1.3 + tang so ket noi song song
             try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
-            catch (System.NotSupportedException) { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
+            catch (NotSupportedException) { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
             // Raised so downloads can use up to 16 parallel connections per host.
             System.Net.ServicePointManager.DefaultConnectionLimit = 16;
             var tham = args.ToList();
